@@ -84,7 +84,7 @@ namespace TimeDilation
             // The client's day comes from the host, so it asks while the day is
             // open without an answer yet, and again after a gap so a lost
             // message is repaired.
-            if (!client.Applied && client.ShouldRequest(now))
+            if (client.ShouldRequest(now))
             {
                 // Counted before sending, so ShouldRequest stops after the third ask.
                 client.Requests++;
