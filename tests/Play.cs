@@ -105,12 +105,16 @@ namespace TimeDilation.Tests
         /// <summary>What the network carries: an int32 length, then the payload.</summary>
         internal static byte[] Envelope(byte[] payload) => BitConverter.GetBytes(payload.Length).Concat(payload).ToArray();
 
-        internal static byte[] Day(int seed, int levelId, int kind, int percent, float speed, string lore = "Lore.")
-            => Envelope(Wire.EncodeDay(new DayMessage
+        /// <summary>A host's day for one landing.</summary>
+        internal static DayMessage Message(int seed, int levelId, int kind, int percent, float speed, string lore = "Lore.")
+            => new DayMessage
             {
                 Active = true, Seed = seed, LevelId = levelId, HasPlanet = true,
                 Kind = kind, DayPercent = percent, Speed = speed, Lore = lore,
-            }));
+            };
+
+        internal static byte[] Day(int seed, int levelId, int kind, int percent, float speed, string lore = "Lore.")
+            => Envelope(Wire.EncodeDay(Message(seed, levelId, kind, percent, speed, lore)));
 
         internal static byte[] Hello(string version = Plugin.Version) => Envelope(Wire.EncodeHello(version));
 

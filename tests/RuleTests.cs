@@ -49,7 +49,7 @@ namespace TimeDilation.Tests
         }
 
         private static DayMessage Day(int kind, int percent, float speed, string lore = "Lore.")
-            => new DayMessage { Active = true, Seed = -3, LevelId = 12, HasPlanet = true, Kind = kind, DayPercent = percent, Speed = speed, Lore = lore };
+            => Play.Message(-3, 12, kind, percent, speed, lore);
 
         private static string Error(DayMessage d) => Wire.Valid(d, out string error) ? null : error;
 
