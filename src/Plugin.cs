@@ -28,21 +28,21 @@ namespace TimeDilation
         internal static ConfigEntry<string> Excluded;
         internal static ConfigEntry<bool> ResyncClock;
 
-        // Short reminder that only the host's config counts, for the settings ones
-        // that do nothing on a client.
+        // Short reminder that only the host's config counts, for the settings that do
+        // nothing on a client.
         private const string HostOnly = " Only the host's setting matters: the host rolls the day and sends it to everyone.";
 
         private void Awake()
         {
             Log = Logger;
-            Enabled = Config.Bind("General", "Enabled", true, "Roll a longer or shorter day on landings. Only the host's setting matters: the host rolls the day and sends it to everyone. Clients follow the host whatever this says.");
-            Excluded = Config.Bind("General", "ExcludedMoons", "", "Comma-separated moon names that always have a normal day, e.g. \"Vow, March\". The Company is always excluded. Only the host's setting matters: the host rolls the day and sends it to everyone.");
-            SlowChance = Config.Bind("Odds", "LongDayChance", 15, new ConfigDescription("Percent of landings with a longer day (time running slow). Only the host's setting matters: the host rolls the day and sends it to everyone.", new AcceptableValueRange<int>(0, 100)));
-            FastChance = Config.Bind("Odds", "ShortDayChance", 5, new ConfigDescription("Percent of landings with a shorter day (time running fast). Only the host's setting matters: the host rolls the day and sends it to everyone.", new AcceptableValueRange<int>(0, 100)));
-            SlowMin = Config.Bind("Range", "LongDayMinPercent", 10, new ConfigDescription("Smallest increase in day length on a long day. Only the host's setting matters: the host rolls the day and sends it to everyone.", new AcceptableValueRange<int>(1, 200)));
-            SlowMax = Config.Bind("Range", "LongDayMaxPercent", 35, new ConfigDescription("Largest increase in day length on a long day. Only the host's setting matters: the host rolls the day and sends it to everyone.", new AcceptableValueRange<int>(1, 200)));
-            FastMin = Config.Bind("Range", "ShortDayMinPercent", 10, new ConfigDescription("Smallest cut in day length on a short day. Only the host's setting matters: the host rolls the day and sends it to everyone.", new AcceptableValueRange<int>(1, 80)));
-            FastMax = Config.Bind("Range", "ShortDayMaxPercent", 30, new ConfigDescription("Largest cut in day length on a short day. Only the host's setting matters: the host rolls the day and sends it to everyone.", new AcceptableValueRange<int>(1, 80)));
+            Enabled = Config.Bind("General", "Enabled", true, "Roll a longer or shorter day on landings." + HostOnly + " Clients follow the host whatever this says.");
+            Excluded = Config.Bind("General", "ExcludedMoons", "", "Comma-separated moon names that always have a normal day, e.g. \"Vow, March\". The Company is always excluded." + HostOnly);
+            SlowChance = Config.Bind("Odds", "LongDayChance", 15, new ConfigDescription("Percent of landings with a longer day (time running slow)." + HostOnly, new AcceptableValueRange<int>(0, 100)));
+            FastChance = Config.Bind("Odds", "ShortDayChance", 5, new ConfigDescription("Percent of landings with a shorter day (time running fast)." + HostOnly, new AcceptableValueRange<int>(0, 100)));
+            SlowMin = Config.Bind("Range", "LongDayMinPercent", 10, new ConfigDescription("Smallest increase in day length on a long day." + HostOnly, new AcceptableValueRange<int>(1, 200)));
+            SlowMax = Config.Bind("Range", "LongDayMaxPercent", 35, new ConfigDescription("Largest increase in day length on a long day." + HostOnly, new AcceptableValueRange<int>(1, 200)));
+            FastMin = Config.Bind("Range", "ShortDayMinPercent", 10, new ConfigDescription("Smallest cut in day length on a short day." + HostOnly, new AcceptableValueRange<int>(1, 80)));
+            FastMax = Config.Bind("Range", "ShortDayMaxPercent", 30, new ConfigDescription("Largest cut in day length on a short day." + HostOnly, new AcceptableValueRange<int>(1, 80)));
             ShowInGame = Config.Bind("Reveal", "ShowInGame", true, "After landing on a long or short day, show one line in your chat with the reason (only on your screen). Off: nothing in game says so, but PerfWatcher's Day Info panel (I) still shows it. Each player's own setting.");
             ResyncClock = Config.Bind("Network", "ResyncClockForPlayersWithoutMod", true,
                 $"Host only. On a long or short day, if a connected player doesn't have TimeDilation 1.1 or newer, resend the game clock to everyone every {ClockAssist.Interval:0} seconds so their clock stays within about a minute of yours instead of drifting and snapping back. Does nothing when every player has the mod.");
