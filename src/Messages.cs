@@ -213,7 +213,7 @@ namespace TimeDilation
             // Undo runs first, so the clock is back at its unscaled value before any new factor
             // multiplies it. Otherwise two days' factors would stack.
             Undo();
-            DilationState.Kind = 0; DilationState.DayPercent = 0; DilationState.Speed = 1f;
+            DilationState.Kind = DayKind.Normal; DilationState.DayPercent = 0; DilationState.Speed = 1f;
             DilationState.Lore = null; DilationState.Planet = null;
             RevealPending = false;
         }
@@ -260,16 +260,16 @@ namespace TimeDilation
             };
             var roll = RollMath.Roll(sor.randomMapSeed, level.levelID, cfg, SlowLore.Length, FastLore.Length);
 
-            if (roll.Kind == 0)
+            if (roll.Kind == DayKind.Normal)
             {
                 Plugin.Log.LogInfo($"Normal day on {level.PlanetName}");
                 return;
             }
             // Kind 1 takes the slow lore. Any other non-zero kind takes the fast lore.
-            string lore = roll.Kind == 1 ? SlowLore[roll.LoreIndex] : FastLore[roll.LoreIndex];
+            string lore = roll.Kind == DayKind.Long ? SlowLore[roll.LoreIndex] : FastLore[roll.LoreIndex];
             msg.Kind = roll.Kind; msg.DayPercent = roll.DayPercent; msg.Speed = roll.Speed; msg.Lore = lore;
             Apply(tod, roll.Kind, roll.DayPercent, roll.Speed, lore);
-            Plugin.Log.LogInfo($"{(DilationState.Kind == 1 ? "Long" : "Short")} day on {level.PlanetName}: {DilationState.DayPercent}% {(DilationState.Kind == 1 ? "longer" : "shorter")} (time speed x{DilationState.Speed:0.###}, now {tod.globalTimeSpeedMultiplier:0.###})");
+            Plugin.Log.LogInfo($"{(DilationState.Kind == DayKind.Long ? "Long" : "Short")} day on {level.PlanetName}: {DilationState.DayPercent}% {(DilationState.Kind == DayKind.Long ? "longer" : "shorter")} (time speed x{DilationState.Speed:0.###}, now {tod.globalTimeSpeedMultiplier:0.###})");
         }
 
         private static void Apply(TimeOfDay tod, int kind, int dayPercent, float speed, string lore)
@@ -301,14 +301,14 @@ namespace TimeDilation
             // The planet name comes from this PC's current level, not from the message.
             if (m.HasPlanet) DilationState.Planet = level != null ? level.PlanetName : null;
             // With Kind 0, the day stays reset at the normal speed.
-            if (m.Kind != 0)
+            if (m.Kind != DayKind.Normal)
                 Apply(tod, m.Kind, m.DayPercent, m.Speed, m.Lore);
 
             string where = level != null ? level.PlanetName : $"level {m.LevelId}";
-            if (m.Kind == 0)
+            if (m.Kind == DayKind.Normal)
                 Plugin.Log.LogInfo($"Normal day on {where} (host's roll)");
             else
-                Plugin.Log.LogInfo($"{(m.Kind == 1 ? "Long" : "Short")} day on {where} (host's roll): {m.DayPercent}% {(m.Kind == 1 ? "longer" : "shorter")} (time speed x{m.Speed:0.###}, now {tod.globalTimeSpeedMultiplier:0.###})");
+                Plugin.Log.LogInfo($"{(m.Kind == DayKind.Long ? "Long" : "Short")} day on {where} (host's roll): {m.DayPercent}% {(m.Kind == DayKind.Long ? "longer" : "shorter")} (time speed x{m.Speed:0.###}, now {tod.globalTimeSpeedMultiplier:0.###})");
             return true;
         }
 
@@ -337,7 +337,7 @@ namespace TimeDilation
         internal static void DayEnded()
         {
             Undo();
-            DilationState.Kind = 0; DilationState.DayPercent = 0; DilationState.Speed = 1f; DilationState.Lore = null; DilationState.Planet = null;
+            DilationState.Kind = DayKind.Normal; DilationState.DayPercent = 0; DilationState.Speed = 1f; DilationState.Lore = null; DilationState.Planet = null;
             // A fresh message with Active unset. Receive ignores it if a client is sent it before
             // the next roll.
             HostDay = new DayMessage();
@@ -347,8 +347,8 @@ namespace TimeDilation
         {
             // Cleared first, so a failing chat call is tried only once per day.
             RevealPending = false;
-            if (DilationState.Kind == 0 || DilationState.Lore == null) return;
-            string percent = $"{DilationState.DayPercent}% {(DilationState.Kind == 1 ? "longer" : "shorter")}";
+            if (DilationState.Kind == DayKind.Normal || DilationState.Lore == null) return;
+            string percent = $"{DilationState.DayPercent}% {(DilationState.Kind == DayKind.Long ? "longer" : "shorter")}";
             string msg = $"<color=#8fd3ff>{DilationState.Lore} The day is about {percent}.</color>";
             try
             {
@@ -406,7 +406,7 @@ namespace TimeDilation
         {
             data = null;
             reader.ReadValueSafe(out int len);
-            if (len < 1 || len > 1024) return false;
+            if (len < 1 || len > Wire.MaxBlob) return false;
             data = new byte[len];
             reader.ReadBytesSafe(ref data, len);
             return true;
@@ -454,7 +454,7 @@ namespace TimeDilation
                 var nm = NetworkManager.Singleton;
                 if (nm == null || !nm.IsListening || nm.IsServer || !nm.IsConnectedClient || nm.CustomMessagingManager == null) return;
                 // Client id 0 is the host.
-                Send(nm, HelloMsg, 0UL, Wire.EncodeHello(Plugin.Version));
+                Send(nm, HelloMsg, NetworkManager.ServerClientId, Wire.EncodeHello(Plugin.Version));
             }
             catch (Exception ex)
             {
@@ -470,7 +470,7 @@ namespace TimeDilation
             {
                 var nm = NetworkManager.Singleton;
                 // The host never takes a day from the network. On a client, only id 0 is accepted.
-                if (nm == null || nm.IsServer || sender != 0UL) return;
+                if (nm == null || nm.IsServer || sender != NetworkManager.ServerClientId) return;
                 if (!ReadBlob(reader, out var data)) { Bad("bad length"); return; }
                 HandleDay(data);
             }
@@ -523,7 +523,7 @@ namespace TimeDilation
             {
                 var nm = NetworkManager.Singleton;
                 // Only a server answers, and never to id 0, itself.
-                if (nm == null || !nm.IsServer || sender == 0UL) return;
+                if (nm == null || !nm.IsServer || sender == NetworkManager.ServerClientId) return;
                 if (!ReadBlob(reader, out var data)) return;
                 if (!HandleHello(sender, data))
                     return;
