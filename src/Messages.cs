@@ -616,8 +616,7 @@ namespace TimeDilation
             // using ends. ReliableSequenced delivers in order and resends on loss.
             using (var writer = new FastBufferWriter(payload.Length + sizeof(int), Allocator.Temp))
             {
-                int len = payload.Length;
-                writer.WriteValueSafe(len);
+                writer.WriteValueSafe(payload.Length);
                 writer.WriteBytesSafe(payload);
                 nm.CustomMessagingManager.SendNamedMessage(name, clientId, writer, NetworkDelivery.ReliableSequenced);
             }

@@ -21,7 +21,7 @@ namespace TimeDilation
 
         public bool Equals(DayKey o) => Seed == o.Seed && LevelId == o.LevelId;
 
-        public override bool Equals(object o) => o is DayKey && Equals((DayKey)o);
+        public override bool Equals(object o) => o is DayKey k && Equals(k);
 
         public override int GetHashCode() => Seed * 397 ^ LevelId;
 
